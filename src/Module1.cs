@@ -40,7 +40,7 @@ namespace ns
 		/// This and __onexitbegin_app_domain hold EncodePointer results, not raw addresses.
 		/// </summary>
 		[FixedAddressValueType]
-		internal static unsafe delegate*<void>* __onexitend_app_domain;
+		internal static unsafe void** __onexitend_app_domain;
 
 		[FixedAddressValueType]
 		internal static unsafe void* lockHandle;
@@ -52,7 +52,7 @@ namespace ns
 		internal static uint __exit_list_size_app_domain;
 
 		[FixedAddressValueType]
-		internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+		internal static unsafe void** __onexitbegin_app_domain;
 
 		[DllImport("KERNEL32.dll", EntryPoint = "DecodePointer")]
 		[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
@@ -66,21 +66,22 @@ namespace ns
 		[SecurityCritical]
 		public static extern unsafe void* EncodePointer(void* _Ptr);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern void _invalid_parameter_noinfo_noreturn();
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+		[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
+		[DllImport("vcruntime140.dll", CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void* newArray(uint p0);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("msvcp140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void __ExceptionPtrDestroy(void* p0);
@@ -89,21 +90,22 @@ namespace ns
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void delete(void* p0, uint p1);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void __std_exception_copy(__std_exception_data* p0, __std_exception_data* p1);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void wr(sbyte* p0);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("msvcp140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void __ExceptionPtrCopy(void* p0, void* p1);
 
+		[DllImport("vcruntime140.dll", CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void* @new(uint p0);
@@ -112,36 +114,37 @@ namespace ns
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void deleteArray(void* p0, uint p1);
 
+		[DllImport("vcruntime140.dll", CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void deleteArray(void* p0);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void __std_exception_destroy(__std_exception_data* p0);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern int rand();
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void** __current_exception_context();
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern void terminate();
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("vcruntime140.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void** __current_exception();
@@ -150,17 +153,17 @@ namespace ns
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern unsafe void* _getFiberPtrId();
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern void _cexit();
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
+		[DllImport("KERNEL32.dll", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern void Sleep(uint p0);
 
-		[DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+		[DllImport("ucrtbase.dll", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
 		[MethodImpl(MethodImplOptions.Unmanaged)]
 		[SuppressUnmanagedCodeSecurity]
 		internal static extern void abort();
@@ -1913,7 +1916,7 @@ namespace ns
 		/// out-of-memory.
 		/// </summary>
 		[SecurityCritical]
-		internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
+		internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e)
 		{
 			bool expected = true;
 			delegate*<void> registered = null;
@@ -1929,8 +1932,8 @@ namespace ns
 					{
 						// The stored pointers are encoded, so they must be decoded before use and
 						// re-encoded after any change.
-						delegate*<void>* begin = (delegate*<void>*)DecodePointer((void*)*(int*)__ponexitbegin_e);
-						delegate*<void>* end = (delegate*<void>*)DecodePointer((void*)*(int*)__ponexitend_e);
+						void** begin = (void**)DecodePointer((void*)*(int*)__ponexitbegin_e);
+						void** end = (void**)DecodePointer((void*)*(int*)__ponexitend_e);
 						int used = (int)((nint)end - (nint)begin);
 						// Grows when the list is full, that is when the entry count (used bytes /
 						// 4) has reached the recorded size.
@@ -1944,8 +1947,8 @@ namespace ns
 								uint byteSize = *__pexit_list_size * 4U;
 								uint growth = (byteSize < 2048U) ? byteSize : 2048U;
 								IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(byteSize + growth)));
-								end = (delegate*<void>*)((nint)block.ToPointer() + used);
-								begin = (delegate*<void>*)block.ToPointer();
+								end = (void**)((nint)block.ToPointer() + used);
+								begin = (void**)block.ToPointer();
 								uint listSize = *__pexit_list_size;
 								uint increment = (512U < listSize) ? 512U : listSize;
 								*__pexit_list_size = listSize + increment;
@@ -1953,13 +1956,13 @@ namespace ns
 							catch (OutOfMemoryException)
 							{
 								IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4U + 8U)));
-								end = (delegate*<void>*)((nint)block.ToPointer() - (nint)begin + (nint)end);
-								begin = (delegate*<void>*)block.ToPointer();
+								end = (void**)((nint)block.ToPointer() - (nint)begin + (nint)end);
+								begin = (void**)block.ToPointer();
 								*__pexit_list_size = *__pexit_list_size + 4U;
 							}
 						}
 						*(int*)end = (int)(void*)func;
-						end = (delegate*<void>*)((nint)end + 4);
+						end = (void**)((nint)end + 4);
 						registered = func;
 						*(int*)__ponexitbegin_e = (int)EncodePointer((void*)begin);
 						*(int*)__ponexitend_e = (int)EncodePointer((void*)end);
@@ -1992,7 +1995,7 @@ namespace ns
 				// 128 bytes holds 32 four-byte entries. begin equal to end means the list is
 				// empty.
 				IntPtr block = Marshal.AllocHGlobal(128);
-				nk = (delegate*<void>*)EncodePointer(block.ToPointer());
+				nk = (void**)EncodePointer(block.ToPointer());
 				no = nk;
 				nl = 32U;
 				result = 1;
@@ -2010,7 +2013,7 @@ namespace ns
 			if (EnsureLock() == expected)
 			{
 				IntPtr source = Marshal.AllocHGlobal(128);
-				__onexitbegin_app_domain = (delegate*<void>*)EncodePointer(source.ToPointer());
+				__onexitbegin_app_domain = (void**)EncodePointer(source.ToPointer());
 				__onexitend_app_domain = __onexitbegin_app_domain;
 				__exit_list_size_app_domain = 32U;
 			}
