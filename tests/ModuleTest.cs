@@ -86,6 +86,19 @@ namespace Module1.Tests
 			((float*)at)[2] = z;
 		}
 
+		/// <summary>
+		/// Writes a domain at at: its kind, two vectors, then the floats at 52 and 56.
+		/// </summary>
+		internal static pDomain* Domain(byte* at, int kind, float x1 = 0, float y1 = 0, float z1 = 0, float x2 = 0, float y2 = 0, float z2 = 0, float radius = 0, float inner = 0)
+		{
+			*(int*)at = kind;
+			Set(at + 4, x1, y1, z1);
+			Set(at + 16, x2, y2, z2);
+			*(float*)(at + 52) = radius;
+			*(float*)(at + 56) = inner;
+			return (pDomain*)at;
+		}
+
 		public void Dispose()
 		{
 			ns.Module1.pDeleteParticleGroups(0, 16);
