@@ -103,6 +103,7 @@ namespace ns
 			}
 			return VectorCopy(result, first);
 		}
+
 		/// <summary>
 		/// Gravity: the direction at 4. Velocity += direction · dt.
 		/// </summary>
@@ -391,6 +392,7 @@ namespace ns
 				}
 			}
 		}
+
 		/// <summary>
 		/// Source: the domains of position at 4, second position at 72, size at 140, velocity at
 		/// 208 and colour at 276, then the rate at 344, alpha at 348 and age at 352. Adds rate · dt

@@ -135,7 +135,7 @@ namespace ns
 			return nk != null;
 		}
 
-		// The native stage has run in this module.
+		// The native stage has begun in this module.
 		internal static bool uv()
 		{
 			return initializedNative != d.Progress.NotStarted;
