@@ -1955,7 +1955,8 @@ namespace ns
 							}
 							catch (OutOfMemoryException)
 							{
-								IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4U + 8U)));
+								// Falls back to four more entries, 16 bytes, as the size records.
+								IntPtr block = Marshal.ReAllocHGlobal(new IntPtr((void*)begin), new IntPtr((int)(*__pexit_list_size * 4U + 16U)));
 								end = (void**)((nint)block.ToPointer() - (nint)begin + (nint)end);
 								begin = (void**)block.ToPointer();
 								*__pexit_list_size = *__pexit_list_size + 4U;
