@@ -38,7 +38,7 @@ internal static unsafe class Program
 		int* group = (int*)Module1.newArray(12 + 80 * 200);
 		group[0] = 0;
 		group[1] = 200;
-		Module1.ky[0] = (ParticleGroup*)group;
+		Module1.groupTable[0] = (ParticleGroup*)group;
 
 		// List 0: a header record (tag 0, action count at 4), then five 396-byte actions.
 		byte* list = (byte*)Module1.newArray(396 * 6);
@@ -68,15 +68,15 @@ internal static unsafe class Program
 		byte* killOld = bounce + 396 * 2;
 		*(int*)killOld = 11;
 		*(float*)(killOld + 4) = 2f;
-		Module1.la[0] = (PAHeader*)list;
+		Module1.actionListTable[0] = (PAHeader*)list;
 
-		fixed (void*** begin = &Module1.nk, end = &Module1.no)
-		fixed (uint* size = &Module1.nl)
+		fixed (void*** begin = &Module1.__onexitbegin_m, end = &Module1.__onexitend_m)
+		fixed (uint* size = &Module1.__exit_list_size_m)
 		{
 			Module1._atexit_helper(&Goodbye, size, end, begin);
 		}
 
-		Module1.mf = 0.05f;
+		Module1.timeStep = 0.05f;
 		Module1.currentGroup = 0;
 		for (int frame = 1; frame <= Frames; frame++)
 		{
@@ -91,7 +91,7 @@ internal static unsafe class Program
 		}
 
 		Module1.pDeleteParticleGroups(0, 1);
-		Module1.la[0] = null;
+		Module1.actionListTable[0] = null;
 		Module1.deleteArray(list);
 		Console.WriteLine("group 0 deleted: " + (Module1.GetGroupPtr(null, 0) == null));
 	}

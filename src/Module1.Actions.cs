@@ -12,7 +12,7 @@ namespace ns
 		/// within = the side away from the normal); 5 blob (Gaussian: centre at 4, spread at 52,
 		/// within = no farther than the spread).
 		/// </summary>
-		internal static unsafe bool uk(pDomain* domain, pVector* point)
+		internal static unsafe bool DomainWithin(pDomain* domain, pVector* point)
 		{
 			byte* dom = (byte*)domain;
 			pVector offset;
@@ -107,10 +107,10 @@ namespace ns
 		/// <summary>
 		/// Gravity: the direction at 4. Velocity += direction · dt.
 		/// </summary>
-		internal static unsafe void tr(PAGravity* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteGravity(PAGravity* action, ParticleGroup* pg)
 		{
 			pVector step;
-			Scale((pVector*)((byte*)action + 4), &step, mf);
+			Scale((pVector*)((byte*)action + 4), &step, timeStep);
 			for (int index = 0; index < *(int*)pg; index++)
 			{
 				AddAssign((pVector*)((byte*)pg + 12 + index * 80 + 36), &step);
@@ -122,7 +122,7 @@ namespace ns
 		/// velocity whose speed lies in that band keeps, per unit time, the damping vector's share
 		/// of each component.
 		/// </summary>
-		internal static unsafe void tn(PADamping* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteDamping(PADamping* action, ParticleGroup* pg)
 		{
 			float* damping = (float*)((byte*)action + 4);
 			float low2 = Square(*(float*)((byte*)action + 16));
@@ -135,7 +135,7 @@ namespace ns
 				{
 					for (int axis = 0; axis < 3; axis++)
 					{
-						velocity[axis] *= 1f - (1f - damping[axis]) * mf;
+						velocity[axis] *= 1f - (1f - damping[axis]) * timeStep;
 					}
 				}
 			}
@@ -147,7 +147,7 @@ namespace ns
 		/// particle is pushed outward, most at the front, less as a Gaussian of its distance from
 		/// it. The age grows by dt each call.
 		/// </summary>
-		internal static unsafe void to(PAExplosion* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteExplosion(PAExplosion* action, ParticleGroup* pg)
 		{
 			byte* record = (byte*)action;
 			float radius = *(float*)(record + 16) * *(float*)(record + 32);
@@ -159,16 +159,16 @@ namespace ns
 				Subtract((pVector*)particle, &offset, (pVector*)(record + 4));
 				float distance = Length(&offset);
 				float gauss = expf(-Square(distance - radius) / (2f * spread2));
-				AddAssign((pVector*)(particle + 36), MultiplyAssign(&offset, *(float*)(record + 20) * gauss * mf / (distance + *(float*)(record + 28))));
+				AddAssign((pVector*)(particle + 36), MultiplyAssign(&offset, *(float*)(record + 20) * gauss * timeStep / (distance + *(float*)(record + 28))));
 			}
-			*(float*)(record + 32) += mf;
+			*(float*)(record + 32) += timeStep;
 		}
 
 		/// <summary>
 		/// Follow: the magnitude at 4, epsilon at 8 and the maximum radius at 12. Each particle
 		/// accelerates toward the next one in the group by magnitude · dt / (distance² + epsilon).
 		/// </summary>
-		internal static unsafe void tp(PAFollow* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteFollow(PAFollow* action, ParticleGroup* pg)
 		{
 			for (int index = 0; index < *(int*)pg - 1; index++)
 			{
@@ -190,7 +190,7 @@ namespace ns
 			float distance2 = Length2(&offset);
 			if (distance2 < Square(*(float*)(parameters + 8)))
 			{
-				MultiplyAssign(&offset, *(float*)parameters * mf / (distance2 + *(float*)(parameters + 4)));
+				MultiplyAssign(&offset, *(float*)parameters * timeStep / (distance2 + *(float*)(parameters + 4)));
 				AddAssign(velocity, &offset);
 				if (other != null)
 				{
@@ -203,7 +203,7 @@ namespace ns
 		/// Gravitate: the magnitude at 4, epsilon at 8 and the maximum radius at 12. Every pair of
 		/// particles pulls together, equal and opposite.
 		/// </summary>
-		internal static unsafe void tq(PAGravitate* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteGravitate(PAGravitate* action, ParticleGroup* pg)
 		{
 			for (int index = 0; index < *(int*)pg; index++)
 			{
@@ -221,7 +221,7 @@ namespace ns
 		/// and the maximum radius at 92. A particle within the radius gains an acceleration drawn
 		/// from the domain, scaled by magnitude · dt / (distance² + epsilon).
 		/// </summary>
-		internal static unsafe void ts(PAJet* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteJet(PAJet* action, ParticleGroup* pg)
 		{
 			byte* record = (byte*)action;
 			for (int index = 0; index < *(int*)pg; index++)
@@ -232,7 +232,7 @@ namespace ns
 				if (distance2 < Square(*(float*)(record + 92)))
 				{
 					DomainGenerate((pDomain*)(record + 16), &offset);
-					AddAssign((pVector*)(particle + 36), MultiplyAssign(&offset, *(float*)(record + 84) * mf / (distance2 + *(float*)(record + 88))));
+					AddAssign((pVector*)(particle + 36), MultiplyAssign(&offset, *(float*)(record + 84) * timeStep / (distance2 + *(float*)(record + 88))));
 				}
 			}
 		}
@@ -242,7 +242,7 @@ namespace ns
 		/// particle's velocity moves toward each neighbour's within the radius, by magnitude · dt /
 		/// (distance² + epsilon) of the difference.
 		/// </summary>
-		internal static unsafe void tu(PAMatchVelocity* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteMatchVelocity(PAMatchVelocity* action, ParticleGroup* pg)
 		{
 			byte* record = (byte*)action;
 			for (int index = 0; index < *(int*)pg; index++)
@@ -256,7 +256,7 @@ namespace ns
 					if (other != index && distance2 < Square(*(float*)(record + 12)))
 					{
 						Subtract((pVector*)(neighbour + 36), &offset, (pVector*)(particle + 36));
-						AddAssign((pVector*)(particle + 36), MultiplyAssign(&offset, *(float*)(record + 4) * mf / (distance2 + *(float*)(record + 8))));
+						AddAssign((pVector*)(particle + 36), MultiplyAssign(&offset, *(float*)(record + 4) * timeStep / (distance2 + *(float*)(record + 8))));
 					}
 				}
 			}
@@ -265,14 +265,14 @@ namespace ns
 		/// <summary>
 		/// Move: no parameters. Position += velocity · dt and age += dt.
 		/// </summary>
-		internal static unsafe void tv(PAMove* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteMove(PAMove* action, ParticleGroup* pg)
 		{
 			for (int index = 0; index < *(int*)pg; index++)
 			{
 				byte* particle = (byte*)pg + 12 + index * 80;
 				pVector step;
-				AddAssign((pVector*)particle, Scale((pVector*)(particle + 36), &step, mf));
-				*(float*)(particle + 76) += mf;
+				AddAssign((pVector*)particle, Scale((pVector*)(particle + 36), &step, timeStep));
+				*(float*)(particle + 76) += timeStep;
 			}
 		}
 
@@ -281,7 +281,7 @@ namespace ns
 		/// epsilon at 32 and the maximum radius at 36. A particle accelerates toward the nearest
 		/// point of the line.
 		/// </summary>
-		internal static unsafe void tw(PAOrbitLine* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteOrbitLine(PAOrbitLine* action, ParticleGroup* pg)
 		{
 			byte* record = (byte*)action;
 			pVector* axis = (pVector*)(record + 16);
@@ -300,7 +300,7 @@ namespace ns
 		/// OrbitPoint: the centre at 4, the magnitude at 16, epsilon at 20 and the maximum radius
 		/// at 24. A particle accelerates toward the centre.
 		/// </summary>
-		internal static unsafe void tx(PAOrbitPoint* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteOrbitPoint(PAOrbitPoint* action, ParticleGroup* pg)
 		{
 			for (int index = 0; index < *(int*)pg; index++)
 			{
@@ -312,7 +312,7 @@ namespace ns
 		/// <summary>
 		/// RandomAccel: the domain at 4. Velocity += a point generated in it · dt.
 		/// </summary>
-		internal static unsafe void ty(PARandomAccel* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteRandomAccel(PARandomAccel* action, ParticleGroup* pg)
 		{
 			AddGenerated((pDomain*)((byte*)action + 4), pg, 36);
 		}
@@ -325,14 +325,14 @@ namespace ns
 			for (int index = 0; index < *(int*)pg; index++)
 			{
 				pVector step;
-				AddAssign((pVector*)((byte*)pg + 12 + index * 80 + offset), MultiplyAssign(DomainGenerate(domain, &step), mf));
+				AddAssign((pVector*)((byte*)pg + 12 + index * 80 + offset), MultiplyAssign(DomainGenerate(domain, &step), timeStep));
 			}
 		}
 
 		/// <summary>
 		/// RandomDisplace: the domain at 4. Position += a point generated in it · dt.
 		/// </summary>
-		internal static unsafe void tz(PARandomDisplace* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteRandomDisplace(PARandomDisplace* action, ParticleGroup* pg)
 		{
 			AddGenerated((pDomain*)((byte*)action + 4), pg, 0);
 		}
@@ -340,7 +340,7 @@ namespace ns
 		/// <summary>
 		/// RandomVelocity: the domain at 4. Velocity = a point generated in it.
 		/// </summary>
-		internal static unsafe void ua(PARandomVelocity* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteRandomVelocity(PARandomVelocity* action, ParticleGroup* pg)
 		{
 			for (int index = 0; index < *(int*)pg; index++)
 			{
@@ -352,11 +352,11 @@ namespace ns
 		/// TargetVelocity: the target at 4, the rate at 16. Velocity moves toward the target by
 		/// rate · dt of the difference.
 		/// </summary>
-		internal static unsafe void ui(PATargetVelocity* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteTargetVelocity(PATargetVelocity* action, ParticleGroup* pg)
 		{
 			for (int index = 0; index < *(int*)pg; index++)
 			{
-				MoveToward((pVector*)((byte*)pg + 12 + index * 80 + 36), (pVector*)((byte*)action + 4), *(float*)((byte*)action + 16) * mf);
+				MoveToward((pVector*)((byte*)pg + 12 + index * 80 + 36), (pVector*)((byte*)action + 4), *(float*)((byte*)action + 16) * timeStep);
 			}
 		}
 
@@ -371,7 +371,7 @@ namespace ns
 		/// maximum radius at 36. A particle within the radius of the axis is pushed around it,
 		/// by magnitude · dt / (distance² + epsilon) times its distance.
 		/// </summary>
-		internal static unsafe void uj(PAVortex* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteVortex(PAVortex* action, ParticleGroup* pg)
 		{
 			byte* record = (byte*)action;
 			pVector axis;
@@ -388,7 +388,7 @@ namespace ns
 				if (distance2 < Square(*(float*)(record + 36)))
 				{
 					Cross(&axis, &along, &radial);
-					AddAssign((pVector*)(particle + 36), MultiplyAssign(&along, *(float*)(record + 28) * mf / (distance2 + *(float*)(record + 32))));
+					AddAssign((pVector*)(particle + 36), MultiplyAssign(&along, *(float*)(record + 28) * timeStep / (distance2 + *(float*)(record + 32))));
 				}
 			}
 		}
@@ -398,10 +398,10 @@ namespace ns
 		/// 208 and colour at 276, then the rate at 344, alpha at 348 and age at 352. Adds rate · dt
 		/// particles, the fraction being the chance of one more, until the group is full.
 		/// </summary>
-		internal static unsafe void ue(PASource* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteSource(PASource* action, ParticleGroup* pg)
 		{
 			byte* record = (byte*)action;
-			float amount = *(float*)(record + 344) * mf;
+			float amount = *(float*)(record + 344) * timeStep;
 			int count = (int)amount;
 			if (rand() / 32767f < amount - count)
 			{
@@ -447,7 +447,7 @@ namespace ns
 		/// normal part of its velocity reversed and scaled by resilience, and the tangential part
 		/// slowed by friction when faster than the cutoff.
 		/// </summary>
-		internal static unsafe void tj(PABounce* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteBounce(PABounce* action, ParticleGroup* pg)
 		{
 			byte* record = (byte*)action;
 			for (int index = 0; index < *(int*)pg; index++)
@@ -457,7 +457,7 @@ namespace ns
 				pVector next;
 				pVector normal;
 				pVector nextNormal;
-				AddAssign(Scale(velocity, &next, mf), (pVector*)particle);
+				AddAssign(Scale(velocity, &next, timeStep), (pVector*)particle);
 				float before = SurfaceNormal((pDomain*)(record + 4), (pVector*)particle, &normal);
 				float after = SurfaceNormal((pDomain*)(record + 4), &next, &nextNormal);
 				if ((before > 0f) != (after > 0f))
@@ -480,7 +480,7 @@ namespace ns
 		/// look-ahead time is pushed away from it by magnitude · dt / (distance² + epsilon), then
 		/// given back its speed.
 		/// </summary>
-		internal static unsafe void ti(PAAvoid* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteAvoid(PAAvoid* action, ParticleGroup* pg)
 		{
 			byte* record = (byte*)action;
 			pDomain* domain = (pDomain*)(record + 4);
@@ -510,7 +510,7 @@ namespace ns
 				}
 				if (distance >= 0f && hits)
 				{
-					AddAssign(velocity, MultiplyAssign(&away, *(float*)(record + 72) * mf / (Square(distance) + *(float*)(record + 76))));
+					AddAssign(velocity, MultiplyAssign(&away, *(float*)(record + 72) * timeStep / (Square(distance) + *(float*)(record + 76))));
 					MultiplyAssign(velocity, speed / Length(velocity));
 				}
 			}
@@ -520,9 +520,9 @@ namespace ns
 		/// TargetColor: the colour at 4, alpha at 16 and the rate at 20. Colour and alpha move
 		/// toward their targets by rate · dt of the difference.
 		/// </summary>
-		internal static unsafe void ug(PATargetColor* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteTargetColor(PATargetColor* action, ParticleGroup* pg)
 		{
-			float share = *(float*)((byte*)action + 20) * mf;
+			float share = *(float*)((byte*)action + 20) * timeStep;
 			for (int index = 0; index < *(int*)pg; index++)
 			{
 				byte* particle = (byte*)pg + 12 + index * 80;
@@ -535,7 +535,7 @@ namespace ns
 		/// TargetSize: the size at 4, the rate vector at 16. Each size component moves toward the
 		/// target by its rate · dt of the difference.
 		/// </summary>
-		internal static unsafe void uh(PATargetSize* action, ParticleGroup* pg)
+		internal static unsafe void ExecuteTargetSize(PATargetSize* action, ParticleGroup* pg)
 		{
 			float* target = (float*)((byte*)action + 4);
 			for (int index = 0; index < *(int*)pg; index++)
@@ -543,7 +543,7 @@ namespace ns
 				float* size = (float*)((byte*)pg + 12 + index * 80 + 24);
 				for (int axis = 0; axis < 3; axis++)
 				{
-					size[axis] += (target[axis] - size[axis]) * target[axis + 3] * mf;
+					size[axis] += (target[axis] - size[axis]) * target[axis + 3] * timeStep;
 				}
 			}
 		}

@@ -5,19 +5,19 @@ namespace ns
 	internal partial class Module1
 	{
 		// The group table and its slot count (ParticleStateInit fills both).
-		internal static unsafe ParticleGroup** ky;
+		internal static unsafe ParticleGroup** groupTable;
 
-		internal static int lo;
+		internal static int groupTableSize;
 
 		// The action-list table and its slot count.
-		internal static unsafe PAHeader** la;
+		internal static unsafe PAHeader** actionListTable;
 
-		internal static int lz;
+		internal static int actionListTableSize;
 
 		/// <summary>
 		/// The time step that every time-based action scales by.
 		/// </summary>
-		internal static float mf = 1f;
+		internal static float timeStep = 1f;
 
 		/// <summary>
 		/// The number of the group that pCallActionList acts on.

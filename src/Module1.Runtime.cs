@@ -15,28 +15,29 @@ namespace ns
 		internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
 		/// <summary>
-		/// How many domains have begun initializing; the one that brings it back to zero runs vq.
+		/// How many domains have begun initializing; the one that brings it back to zero runs
+		/// UninitializeLastDomain.
 		/// </summary>
-		internal static int mu;
+		internal static int domainCount;
 
 		// Managed start-up finished (IsManagedInitialized).
-		internal static bool mr;
+		internal static bool managedInitialized;
 
 		// The per-process stage is under way; its half-made exit list is not cleaned up.
-		internal static bool mt;
+		internal static bool perProcessInitializing;
 
 		// The native stage is under way.
-		internal static bool na;
+		internal static bool nativeInitializing;
 
 		// This module started the native C runtime, so _cexit is its to call.
-		internal static bool mx;
+		internal static bool startedNativeRuntime;
 
 		// The process-wide exit list: encoded begin, encoded end and capacity, as the app-domain trio.
-		internal static unsafe void** nk;
+		internal static unsafe void** __onexitbegin_m;
 
-		internal static unsafe void** no;
+		internal static unsafe void** __onexitend_m;
 
-		internal static uint nl;
+		internal static uint __exit_list_size_m;
 
 		// The particle state's start-up call; it runs with the native static initializers.
 		internal static AutoCall particleStateAutoCall;
@@ -47,7 +48,7 @@ namespace ns
 		[ModuleInitializer]
 		internal static unsafe void ModuleStart()
 		{
-			d.LanguageSupport support;
+			CrtImplementationDetails.LanguageSupport support;
 			LanguageSupportInit(&support);
 			try
 			{
@@ -63,15 +64,15 @@ namespace ns
 		/// The start-up stages in order. Each sets its failure message first, so a stage that
 		/// throws is named by Initialize's ModuleLoadException.
 		/// </summary>
-		internal static unsafe void vn(d.LanguageSupport* support)
+		internal static unsafe void InitializeStages(CrtImplementationDetails.LanguageSupport* support)
 		{
-			SetHandleString((ig*)support, "The C++ module failed to load during vtable initialization.\n");
-			initializedVtables = d.Progress.Started;
-			initializedVtables = d.Progress.Finished;
+			SetHandleString((StringHandle*)support, "The C++ module failed to load during vtable initialization.\n");
+			initializedVtables = CrtImplementationDetails.Progress.Started;
+			initializedVtables = CrtImplementationDetails.Progress.Finished;
 			InitializeDefaultDomain(support);
-			SetHandleString((ig*)support, "The C++ module failed to load during native initialization.\n");
-			initializedNative = d.Progress.Started;
-			na = true;
+			SetHandleString((StringHandle*)support, "The C++ module failed to load during native initialization.\n");
+			initializedNative = CrtImplementationDetails.Progress.Started;
+			nativeInitializing = true;
 			// A start that finds the native runtime half-started cannot go on.
 			if (__scrt_current_native_startup_state == __scrt_native_startup_state.initializing)
 			{
@@ -85,26 +86,26 @@ namespace ns
 					ParticleStateInit(call);
 				}
 				__scrt_current_native_startup_state = __scrt_native_startup_state.initialized;
-				mx = true;
+				startedNativeRuntime = true;
 			}
-			na = false;
-			initializedNative = d.Progress.Finished;
-			SetHandleString((ig*)support, "The C++ module failed to load during process initialization.\n");
-			initializedPerProcess = d.Progress.Started;
-			mt = true;
+			nativeInitializing = false;
+			initializedNative = CrtImplementationDetails.Progress.Finished;
+			SetHandleString((StringHandle*)support, "The C++ module failed to load during process initialization.\n");
+			initializedPerProcess = CrtImplementationDetails.Progress.Started;
+			perProcessInitializing = true;
 			_initatexit_m();
-			mt = false;
-			initializedPerProcess = d.Progress.Finished;
-			SetHandleString((ig*)support, "The C++ module failed to load during appdomain initialization.\n");
-			initializedPerAppDomain = d.Progress.Started;
+			perProcessInitializing = false;
+			initializedPerProcess = CrtImplementationDetails.Progress.Finished;
+			SetHandleString((StringHandle*)support, "The C++ module failed to load during appdomain initialization.\n");
+			initializedPerAppDomain = CrtImplementationDetails.Progress.Started;
 			_initatexit_app_domain();
-			initializedPerAppDomain = d.Progress.Finished;
+			initializedPerAppDomain = CrtImplementationDetails.Progress.Finished;
 			RegisterUnloadHandler(support);
 			domainInitialized = 1;
-			mr = true;
+			managedInitialized = true;
 		}
 
-		internal static void uy()
+		internal static void EnterDefaultDomain()
 		{
 			defaultDomainEntered = true;
 		}
@@ -113,7 +114,7 @@ namespace ns
 		/// The last domain's teardown: the process-wide exit when it is due, then every flag back
 		/// to its start.
 		/// </summary>
-		internal static unsafe void vq()
+		internal static unsafe void UninitializeLastDomain()
 		{
 			if (NeedsCleanup())
 			{
@@ -126,19 +127,19 @@ namespace ns
 			ResetInitializedPerProcess();
 			ResetInitializedVtables();
 			ResetInitializedNative();
-			mr = false;
+			managedInitialized = false;
 		}
 
 		// The process-wide exit list is held.
-		internal static unsafe bool uu()
+		internal static unsafe bool HasProcessExitList()
 		{
-			return nk != null;
+			return __onexitbegin_m != null;
 		}
 
 		// The native stage has begun in this module.
-		internal static bool uv()
+		internal static bool NativeStageStarted()
 		{
-			return initializedNative != d.Progress.NotStarted;
+			return initializedNative != CrtImplementationDetails.Progress.NotStarted;
 		}
 
 		internal static unsafe void _app_exit_callback()
@@ -154,9 +155,9 @@ namespace ns
 
 		internal static unsafe void _exit_callback()
 		{
-			fixed (void*** begin = &nk, end = &no)
+			fixed (void*** begin = &__onexitbegin_m, end = &__onexitend_m)
 			{
-				fixed (uint* size = &nl)
+				fixed (uint* size = &__exit_list_size_m)
 				{
 					RunExitList(begin, end, size);
 				}
@@ -186,17 +187,17 @@ namespace ns
 			ReleaseLock();
 		}
 
-		internal static unsafe void wc(object value)
+		internal static unsafe void AllocLockHandle(object value)
 		{
 			lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 		}
 
-		internal static unsafe object wd()
+		internal static unsafe object GetLockObject()
 		{
 			return (lockHandle == null) ? null : GCHandle.FromIntPtr(new IntPtr(lockHandle)).Target;
 		}
 
-		internal static unsafe void we()
+		internal static unsafe void FreeLockHandle()
 		{
 			if (lockHandle != null)
 			{
@@ -208,7 +209,7 @@ namespace ns
 		/// <summary>
 		/// A padded size that wrapped around: no block can hold it.
 		/// </summary>
-		internal static void ol()
+		internal static void ThrowBadArrayNewLength()
 		{
 			throw new OutOfMemoryException("bad array new length");
 		}

@@ -16,25 +16,25 @@ namespace ns
 		/// so native code can hold pointers to them.
 		/// </summary>
 		[FixedAddressValueType]
-		internal static d.Progress initializedVtables;
+		internal static CrtImplementationDetails.Progress initializedVtables;
 
 		[FixedAddressValueType]
 		internal static int uninitializeStarted;
 
 		[FixedAddressValueType]
-		internal static d.Progress initializedNative;
+		internal static CrtImplementationDetails.Progress initializedNative;
 
 		[FixedAddressValueType]
 		internal static int domainInitialized;
 
 		[FixedAddressValueType]
-		internal static d.Progress initializedPerProcess;
+		internal static CrtImplementationDetails.Progress initializedPerProcess;
 
 		[FixedAddressValueType]
 		internal static bool defaultDomainEntered;
 
 		[FixedAddressValueType]
-		internal static d.Progress initializedPerAppDomain;
+		internal static CrtImplementationDetails.Progress initializedPerAppDomain;
 
 		/// <summary>
 		/// This and __onexitbegin_app_domain hold EncodePointer results, not raw addresses.
@@ -296,18 +296,19 @@ namespace ns
 
 		internal static unsafe AutoCall* ParticleStateInit(AutoCall* state)
 		{
-			// Both tables get 64 bytes, which is 16 four-byte slots. lo and lz must stay equal to
-			// that slot count because every lookup bounds-checks against them.
-			ky = (ParticleGroup**)newArray(64u);
-			lo = 16;
-			la = (PAHeader**)newArray(64u);
-			lz = 16;
+			// Both tables get 64 bytes, which is 16 four-byte slots. groupTableSize and
+			// actionListTableSize must stay equal to that slot count because every lookup
+			// bounds-checks against them.
+			groupTable = (ParticleGroup**)newArray(64u);
+			groupTableSize = 16;
+			actionListTable = (PAHeader**)newArray(64u);
+			actionListTableSize = 16;
 			// Every slot starts null. A null slot means no group or action list has that number.
 			int offset = 0;
 			do
 			{
-				*(int*)((byte*)ky + offset) = 0;
-				*(int*)((byte*)la + offset) = 0;
+				*(int*)((byte*)groupTable + offset) = 0;
+				*(int*)((byte*)actionListTable + offset) = 0;
 				offset += 4;
 			}
 			while (offset < 64);
@@ -349,17 +350,17 @@ namespace ns
 
 		internal static unsafe ParticleGroup* GetGroupPtr(_ParticleState* state, int p_group_num)
 		{
-			// Numbers outside 0..lo−1 give null rather than reading past the table. A number in
-			// range can still give null for an empty slot.
+			// Numbers outside 0..groupTableSize−1 give null rather than reading past the table. A
+			// number in range can still give null for an empty slot.
 			if (p_group_num < 0)
 			{
 				return null;
 			}
-			if (p_group_num >= lo)
+			if (p_group_num >= groupTableSize)
 			{
 				return null;
 			}
-			return (ParticleGroup*)*(int*)((byte*)ky + p_group_num * 4);
+			return (ParticleGroup*)*(int*)((byte*)groupTable + p_group_num * 4);
 		}
 
 		internal static unsafe PAHeader* GetListPtr(_ParticleState* state, int action_list_num)
@@ -368,11 +369,11 @@ namespace ns
 			{
 				return null;
 			}
-			if (action_list_num >= lz)
+			if (action_list_num >= actionListTableSize)
 			{
 				return null;
 			}
-			return (PAHeader*)*(int*)((byte*)la + action_list_num * 4);
+			return (PAHeader*)*(int*)((byte*)actionListTable + action_list_num * 4);
 		}
 
 		/// <summary>
@@ -398,12 +399,12 @@ namespace ns
 						{
 						case 0:
 						{
-							ti((PAAvoid*)(void*)action, pg);
+							ExecuteAvoid((PAAvoid*)(void*)action, pg);
 							break;
 						}
 						case 1:
 						{
-							tj((PABounce*)(void*)action, pg);
+							ExecuteBounce((PABounce*)(void*)action, pg);
 							break;
 						}
 						case 2:
@@ -418,32 +419,32 @@ namespace ns
 						}
 						case 4:
 						{
-							tn((PADamping*)(void*)action, pg);
+							ExecuteDamping((PADamping*)(void*)action, pg);
 							break;
 						}
 						case 5:
 						{
-							to((PAExplosion*)(void*)action, pg);
+							ExecuteExplosion((PAExplosion*)(void*)action, pg);
 							break;
 						}
 						case 6:
 						{
-							tp((PAFollow*)(void*)action, pg);
+							ExecuteFollow((PAFollow*)(void*)action, pg);
 							break;
 						}
 						case 7:
 						{
-							tq((PAGravitate*)(void*)action, pg);
+							ExecuteGravitate((PAGravitate*)(void*)action, pg);
 							break;
 						}
 						case 8:
 						{
-							tr((PAGravity*)(void*)action, pg);
+							ExecuteGravity((PAGravity*)(void*)action, pg);
 							break;
 						}
 						case 9:
 						{
-							ts((PAJet*)(void*)action, pg);
+							ExecuteJet((PAJet*)(void*)action, pg);
 							break;
 						}
 						case 10:
@@ -453,37 +454,37 @@ namespace ns
 						}
 						case 11:
 						{
-							tu((PAMatchVelocity*)(void*)action, pg);
+							ExecuteMatchVelocity((PAMatchVelocity*)(void*)action, pg);
 							break;
 						}
 						case 12:
 						{
-							tv((PAMove*)(void*)action, pg);
+							ExecuteMove((PAMove*)(void*)action, pg);
 							break;
 						}
 						case 13:
 						{
-							tw((PAOrbitLine*)(void*)action, pg);
+							ExecuteOrbitLine((PAOrbitLine*)(void*)action, pg);
 							break;
 						}
 						case 14:
 						{
-							tx((PAOrbitPoint*)(void*)action, pg);
+							ExecuteOrbitPoint((PAOrbitPoint*)(void*)action, pg);
 							break;
 						}
 						case 15:
 						{
-							ty((PARandomAccel*)(void*)action, pg);
+							ExecuteRandomAccel((PARandomAccel*)(void*)action, pg);
 							break;
 						}
 						case 16:
 						{
-							tz((PARandomDisplace*)(void*)action, pg);
+							ExecuteRandomDisplace((PARandomDisplace*)(void*)action, pg);
 							break;
 						}
 						case 17:
 						{
-							ua((PARandomVelocity*)(void*)action, pg);
+							ExecuteRandomVelocity((PARandomVelocity*)(void*)action, pg);
 							break;
 						}
 						case 18:
@@ -503,7 +504,7 @@ namespace ns
 						}
 						case 21:
 						{
-							ue((PASource*)(void*)action, pg);
+							ExecuteSource((PASource*)(void*)action, pg);
 							break;
 						}
 						case 22:
@@ -513,22 +514,22 @@ namespace ns
 						}
 						case 23:
 						{
-							ug((PATargetColor*)(void*)action, pg);
+							ExecuteTargetColor((PATargetColor*)(void*)action, pg);
 							break;
 						}
 						case 24:
 						{
-							uh((PATargetSize*)(void*)action, pg);
+							ExecuteTargetSize((PATargetSize*)(void*)action, pg);
 							break;
 						}
 						case 25:
 						{
-							ui((PATargetVelocity*)(void*)action, pg);
+							ExecuteTargetVelocity((PATargetVelocity*)(void*)action, pg);
 							break;
 						}
 						case 26:
 						{
-							uj((PAVortex*)(void*)action, pg);
+							ExecuteVortex((PAVortex*)(void*)action, pg);
 							break;
 						}
 						}
@@ -555,14 +556,14 @@ namespace ns
 				// The whole range must lie inside the table or nothing is deleted. A count of zero
 				// or less deletes nothing.
 				int end = p_group_count + p_group_num;
-				if (end <= lo)
+				if (end <= groupTableSize)
 				{
 					index = p_group_num;
 					if (p_group_num < end)
 					{
 						do
 						{
-							void* ptr = (void*)(*(int*)((byte*)ky + index * 4));
+							void* ptr = (void*)(*(int*)((byte*)groupTable + index * 4));
 							// Deletion stops at the first empty slot, so later slots in the range
 							// are left as they are.
 							if (ptr == null)
@@ -570,7 +571,7 @@ namespace ns
 								break;
 							}
 							deleteArray(ptr);
-							*(int*)((byte*)ky + index * 4) = 0;
+							*(int*)((byte*)groupTable + index * 4) = 0;
 							index += 1;
 						}
 						while (index < end);
@@ -579,63 +580,63 @@ namespace ns
 			}
 		}
 
-		internal static unsafe void StringValueRelease(std.dr* pair)
+		internal static unsafe void StringValueRelease(std._Compressed_pair* pair)
 		{
 		}
 
-		internal static unsafe void StringValueDestroy(std.dv* value)
+		internal static unsafe void StringValueDestroy(std._String_val* value)
 		{
 		}
 
-		internal static unsafe std.dy* GetAllocator(std.cg* pair)
+		internal static unsafe std.allocator* GetAllocator(std.basic_string* str)
 		{
-			return (std.dy*)pair;
+			return (std.allocator*)str;
 		}
 
-		internal static unsafe std.dy* GetAllocatorConst(std.cg* pair)
+		internal static unsafe std.allocator* GetAllocatorConst(std.basic_string* str)
 		{
-			return (std.dy*)pair;
+			return (std.allocator*)str;
 		}
 
-		internal static unsafe void BufferDestroy(std.dv._Bxty* buffer)
+		internal static unsafe void BufferDestroy(std._String_val._Bxty* buffer)
 		{
 		}
 
-		internal static unsafe std.dy* AllocatorCopy(std.dy* allocator, std.dy* _Al)
+		internal static unsafe std.allocator* AllocatorCopy(std.allocator* allocator, std.allocator* _Al)
 		{
 			return allocator;
 		}
 
 		[SpecialName]
-		internal static unsafe std.dy* AllocatorConvert(std.dy* allocator, std.dy* source)
+		internal static unsafe std.allocator* AllocatorConvert(std.allocator* allocator, std.allocator* source)
 		{
 			return allocator;
 		}
 
-		internal static unsafe std.dy* GetPairAllocator(std.dr* pair)
+		internal static unsafe std.allocator* GetPairAllocator(std._Compressed_pair* pair)
 		{
-			return (std.dy*)pair;
+			return (std.allocator*)pair;
 		}
 
-		internal static unsafe std.dy* GetPairAllocatorConst(std.dr* pair)
+		internal static unsafe std.allocator* GetPairAllocatorConst(std._Compressed_pair* pair)
 		{
-			return (std.dy*)pair;
+			return (std.allocator*)pair;
 		}
 
-		internal static unsafe void PairSwap(std.cg* pair, std.cg* _Right)
-		{
-		}
-
-		internal static unsafe void BufferInit(std.dv._Bxty* buffer)
+		internal static unsafe void PairSwap(std.basic_string* str, std.basic_string* _Right)
 		{
 		}
 
-		internal static unsafe void StringValueInit(std.dv* value)
+		internal static unsafe void BufferInit(std._String_val._Bxty* buffer)
+		{
+		}
+
+		internal static unsafe void StringValueInit(std._String_val* value)
 		{
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
-		internal static unsafe bool IsLargeString(std.dv* value)
+		internal static unsafe bool IsLargeString(std._String_val* value)
 		{
 			// The int at offset 20 is the capacity. A value above 15 means the text is held
 			// outside the object's 16-byte inline buffer.
@@ -663,12 +664,12 @@ namespace ns
 			return (*_Right >= *_Left) ? _Left : _Right;
 		}
 
-		internal static unsafe std.dy* ForwardAllocator(std.dy* _Arg)
+		internal static unsafe std.allocator* ForwardAllocator(std.allocator* _Arg)
 		{
 			return _Arg;
 		}
 
-		internal static unsafe std.dv* ForwardStringValue(std.dv* _Val)
+		internal static unsafe std._String_val* ForwardStringValue(std._String_val* _Val)
 		{
 			return _Val;
 		}
@@ -687,17 +688,17 @@ namespace ns
 		{
 		}
 
-		internal static unsafe uint StringMaxSize(std.cg* pair)
+		internal static unsafe uint StringMaxSize(std.basic_string* str)
 		{
 			return 2147483647u;
 		}
 
-		internal static unsafe uint AllocatorMaxSize(std.dy* allocator)
+		internal static unsafe uint AllocatorMaxSize(std.allocator* allocator)
 		{
 			return uint.MaxValue;
 		}
 
-		internal static unsafe std.dy* SelectAllocator(std.dy* _Arg)
+		internal static unsafe std.allocator* SelectAllocator(std.allocator* _Arg)
 		{
 			return _Arg;
 		}
@@ -706,7 +707,7 @@ namespace ns
 		/// Allocates one byte more than *_Capacity. It then restores *_Capacity, so the caller sees
 		/// the value it passed in. Example: capacity 15 allocates 16 bytes.
 		/// </summary>
-		internal static unsafe sbyte* AllocateForCapacity(std.dy* _Al, uint* _Capacity)
+		internal static unsafe sbyte* AllocateForCapacity(std.allocator* _Al, uint* _Capacity)
 		{
 			*(int*)_Capacity = *(int*)_Capacity + 1;
 			uint count = (uint)(*(int*)_Capacity);
@@ -742,7 +743,7 @@ namespace ns
 			return _Arg;
 		}
 
-		internal static unsafe sbyte* AllocateCount(std.dy* _Al, uint* _Count)
+		internal static unsafe sbyte* AllocateCount(std.allocator* _Al, uint* _Count)
 		{
 			uint count = (uint)(*(int*)_Count);
 			void* result;
@@ -769,7 +770,7 @@ namespace ns
 			return _Arg;
 		}
 
-		internal static unsafe sbyte* AllocateChars(std.dy* allocator, uint _Count)
+		internal static unsafe sbyte* AllocateChars(std.allocator* allocator, uint _Count)
 		{
 			void* result;
 			if (_Count >= 4096U)
@@ -821,10 +822,10 @@ namespace ns
 		{
 			uint paddedSize = _Bytes + 35;
 			// An unsigned wrap makes paddedSize smaller than or equal to _Bytes. Such a size goes
-			// to ol() instead of being allocated short.
+			// to ThrowBadArrayNewLength() instead of being allocated short.
 			if (paddedSize <= _Bytes)
 			{
-				ol();
+				ThrowBadArrayNewLength();
 			}
 			uint block = (uint)@new(paddedSize);
 			void* result;
@@ -1332,7 +1333,7 @@ namespace ns
 
 		internal static unsafe void ExecuteRestore(PARestore* action, ParticleGroup* pg)
 		{
-			// The float at offset 4 counts down by mf on every call, whichever branch runs.
+			// The float at offset 4 counts down by timeStep on every call, whichever branch runs.
 			float timeLeft = *(float*)((byte*)action + 4);
 			// At zero or below, each particle snaps to its second position and its velocity is
 			// zeroed.
@@ -1359,12 +1360,12 @@ namespace ns
 			else
 			{
 				// Otherwise the velocity is steered toward the second position with two factors.
-				// scaleA = 2·mf/t² and scaleB = 3·mf²/t³. Example: t = 2 and mf = 0.5 give scaleA
-				// = 0.25 and scaleB = 0.09375.
+				// scaleA = 2·timeStep/t² and scaleB = 3·timeStep²/t³. Example: t = 2 and timeStep =
+				// 0.5 give scaleA = 0.25 and scaleB = 0.09375.
 				float time = timeLeft;
 				double timeSquared = (double)time * time;
-				float scaleA = (float)(mf * 2.0 / timeSquared);
-				double step = mf;
+				float scaleA = (float)(timeStep * 2.0 / timeSquared);
+				double step = timeStep;
 				float scaleB = (float)((float)(step * step) * 3.0 / (time * timeSquared));
 				int index = 0;
 				if (0 < *(int*)pg)
@@ -1398,7 +1399,7 @@ namespace ns
 					while (index < *(int*)pg);
 				}
 			}
-			*(float*)((byte*)action + 4) = (float)((double)*(float*)((byte*)action + 4) - (double)mf);
+			*(float*)((byte*)action + 4) = (float)((double)*(float*)((byte*)action + 4) - (double)timeStep);
 		}
 
 		internal static unsafe void ExecuteSink(PASink* action, ParticleGroup* pg)
@@ -1411,9 +1412,9 @@ namespace ns
 				do
 				{
 					Particle* particle = (Particle*)((byte*)pg + index * 80 + 12);
-					uint inside = (uint)(uk(domain, (pVector*)particle) ? 1 : 0);
-					// The particle is removed when the byte at offset 4 equals uk's result for its
-					// position. The domain record starts at offset 8 of the action.
+					uint inside = (uint)(DomainWithin(domain, (pVector*)particle) ? 1 : 0);
+					// The particle is removed when the byte at offset 4 equals DomainWithin's
+					// result for its position. The domain record starts at offset 8 of the action.
 					if ((byte)(*killInside ^ inside) == 0)
 					{
 						*(int*)pg = *(int*)pg + -1;
@@ -1437,8 +1438,8 @@ namespace ns
 				{
 					byte* slot = (byte*)pg + index * 80;
 					// Same rule as the position sink, but slot + 48 is the particle's velocity (12
-					// + 36), so uk is applied to the velocity.
-					uint inside = (uint)(uk(domain, (pVector*)(slot + 48)) ? 1 : 0);
+					// + 36), so DomainWithin is applied to the velocity.
+					uint inside = (uint)(DomainWithin(domain, (pVector*)(slot + 48)) ? 1 : 0);
 					if ((byte)(*killInside ^ inside) == 0)
 					{
 						*(int*)pg = *(int*)pg + -1;
@@ -1516,22 +1517,22 @@ namespace ns
 
 		internal static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
 		{
-			throw new d.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+			throw new CrtImplementationDetails.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
 		}
 
 		internal static void ThrowModuleLoadException(string errorMessage)
 		{
-			throw new d.ModuleLoadException(errorMessage);
+			throw new CrtImplementationDetails.ModuleLoadException(errorMessage);
 		}
 
 		internal static void ThrowModuleLoadException(string errorMessage, Exception innerException)
 		{
-			throw new d.ModuleLoadException(errorMessage, innerException);
+			throw new CrtImplementationDetails.ModuleLoadException(errorMessage, innerException);
 		}
 
 		internal static void RegisterModuleUninitializer(EventHandler handler)
 		{
-			d.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+			CrtImplementationDetails.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
 		}
 
 		[SecuritySafeCritical]
@@ -1568,13 +1569,13 @@ namespace ns
 		[return: MarshalAs(UnmanagedType.U1)]
 		internal static bool NeedsCleanup()
 		{
-			return (uu() && !mt) || (uv() && !na && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
+			return (HasProcessExitList() && !perProcessInitializing) || (NativeStageStarted() && !nativeInitializing && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
 		}
 
 		[return: MarshalAs(UnmanagedType.U1)]
 		internal static bool IsManagedInitialized()
 		{
-			return mr;
+			return managedInitialized;
 		}
 
 		internal static void ResetDomainInitialized()
@@ -1594,36 +1595,36 @@ namespace ns
 
 		internal static void ResetInitializedPerAppDomain()
 		{
-			initializedPerAppDomain = d.Progress.NotStarted;
+			initializedPerAppDomain = CrtImplementationDetails.Progress.NotStarted;
 		}
 
 		internal static void ResetInitializedPerProcess()
 		{
-			initializedPerProcess = d.Progress.NotStarted;
+			initializedPerProcess = CrtImplementationDetails.Progress.NotStarted;
 		}
 
 		internal static void ResetInitializedVtables()
 		{
-			initializedVtables = d.Progress.NotStarted;
+			initializedVtables = CrtImplementationDetails.Progress.NotStarted;
 		}
 
 		internal static void ResetInitializedNative()
 		{
-			initializedNative = d.Progress.NotStarted;
+			initializedNative = CrtImplementationDetails.Progress.NotStarted;
 		}
 
 		[SecuritySafeCritical]
-		internal static unsafe void InitializeDefaultDomain(d.LanguageSupport* support)
+		internal static unsafe void InitializeDefaultDomain(CrtImplementationDetails.LanguageSupport* support)
 		{
-			SetHandleString((ig*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-			uy();
+			SetHandleString((StringHandle*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+			EnterDefaultDomain();
 		}
 
 		[DebuggerStepThrough]
 		[SecurityCritical]
-		internal static unsafe void RegisterUnloadHandler(d.LanguageSupport* support)
+		internal static unsafe void RegisterUnloadHandler(CrtImplementationDetails.LanguageSupport* support)
 		{
-			SetHandleString((ig*)support, "The C++ module failed to load during registration for the unload events.\n");
+			SetHandleString((StringHandle*)support, "The C++ module failed to load during registration for the unload events.\n");
 			RegisterModuleUninitializer(new EventHandler(DomainUnload));
 		}
 
@@ -1636,17 +1637,17 @@ namespace ns
 		[SecurityCritical]
 		internal static unsafe int NativeExitCallback(void* cookie)
 		{
-			// _cexit runs only when mx is set. Clearing mx afterwards keeps a second call from
-			// running it again.
+			// _cexit runs only when startedNativeRuntime is set. Clearing startedNativeRuntime
+			// afterwards keeps a second call from running it again.
 			_exit_callback();
-			mt = false;
-			if (mx)
+			perProcessInitializing = false;
+			if (startedNativeRuntime)
 			{
 				_cexit();
 				__scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-				mx = false;
+				startedNativeRuntime = false;
 			}
-			na = false;
+			nativeInitializing = false;
 			return 0;
 		}
 
@@ -1659,13 +1660,13 @@ namespace ns
 			// again, and only after domainInitialized is set.
 			if (domainInitialized != 0 && Interlocked.Exchange(ref uninitializeStarted, 1) == 0)
 			{
-				// Only the decrement of mu that reaches zero also runs vq. Every caller still runs
-				// the app-exit callbacks first.
-				bool lastDomain = Interlocked.Decrement(ref mu) == 0;
+				// Only the decrement of domainCount that reaches zero also runs
+				// UninitializeLastDomain. Every caller still runs the app-exit callbacks first.
+				bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 				RunAppExitCallback();
 				if (lastDomain)
 				{
-					vq();
+					UninitializeLastDomain();
 				}
 			}
 		}
@@ -1673,17 +1674,17 @@ namespace ns
 		[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
 		[SecurityCritical]
 		[DebuggerStepThrough]
-		internal static unsafe void Cleanup(d.LanguageSupport* support, Exception innerException)
+		internal static unsafe void Cleanup(CrtImplementationDetails.LanguageSupport* support, Exception innerException)
 		{
 			// A failure while cleaning up is rethrown carrying both the original exception and the
 			// new one.
 			try
 			{
-				bool lastDomain = Interlocked.Decrement(ref mu) == 0;
+				bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 				RunAppExitCallback();
 				if (lastDomain)
 				{
-					vq();
+					UninitializeLastDomain();
 				}
 			}
 			catch (Exception nestedException)
@@ -1697,22 +1698,22 @@ namespace ns
 		}
 
 		[SecurityCritical]
-		internal static unsafe d.LanguageSupport* LanguageSupportInit(d.LanguageSupport* support)
+		internal static unsafe CrtImplementationDetails.LanguageSupport* LanguageSupportInit(CrtImplementationDetails.LanguageSupport* support)
 		{
-			AllocHandle((ig*)support);
+			AllocHandle((StringHandle*)support);
 			return support;
 		}
 
 		[SecurityCritical]
-		internal static unsafe void LanguageSupportDestroy(d.LanguageSupport* support)
+		internal static unsafe void LanguageSupportDestroy(CrtImplementationDetails.LanguageSupport* support)
 		{
-			FreeHandle((ig*)support);
+			FreeHandle((StringHandle*)support);
 		}
 
 		[SecurityCritical]
 		[DebuggerStepThrough]
 		[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
-		internal static unsafe void Initialize(d.LanguageSupport* support)
+		internal static unsafe void Initialize(CrtImplementationDetails.LanguageSupport* support)
 		{
 			bool started = false;
 			RuntimeHelpers.PrepareConstrainedRegions();
@@ -1720,21 +1721,21 @@ namespace ns
 			{
 				// The handle string is overwritten before each stage, so a failure reports the
 				// message of the stage that was running.
-				SetHandleString((ig*)support, "The C++ module failed to load.\n");
+				SetHandleString((StringHandle*)support, "The C++ module failed to load.\n");
 				// The increment sits in the finally of an empty try inside a constrained region,
 				// so nothing can interrupt between the increment and setting started. Cleanup
-				// decrements only when the increment happened, which keeps mu balanced.
+				// decrements only when the increment happened, which keeps domainCount balanced.
 				RuntimeHelpers.PrepareConstrainedRegions();
 				try
 				{
 				}
 				finally
 				{
-					Interlocked.Increment(ref mu);
+					Interlocked.Increment(ref domainCount);
 					started = true;
 				}
 
-				vn(support);
+				InitializeStages(support);
 			}
 			catch (Exception ex)
 			{
@@ -1742,7 +1743,7 @@ namespace ns
 				{
 					Cleanup(support, ex);
 				}
-				ThrowModuleLoadException(GetHandleString((ig*)support), ex);
+				ThrowModuleLoadException(GetHandleString((StringHandle*)support), ex);
 			}
 			catch
 			{
@@ -1750,12 +1751,12 @@ namespace ns
 				{
 					Cleanup(support, null);
 				}
-				ThrowModuleLoadException(GetHandleString((ig*)support), null);
+				ThrowModuleLoadException(GetHandleString((StringHandle*)support), null);
 			}
 		}
 
 		[SecuritySafeCritical]
-		internal static unsafe string GetHandleString(ig* handle)
+		internal static unsafe string GetHandleString(StringHandle* handle)
 		{
 			// The first 4 bytes of the handle hold a GCHandle as an int. The handle must come from
 			// AllocHandle and must not have been released by FreeHandle.
@@ -1766,7 +1767,7 @@ namespace ns
 
 		[SecurityCritical]
 		[DebuggerStepThrough]
-		internal static unsafe ig* SetHandleString(ig* handle, string value)
+		internal static unsafe StringHandle* SetHandleString(StringHandle* handle, string value)
 		{
 			IntPtr pointer = new IntPtr(*(int*)handle);
 			GCHandle gcHandle = (GCHandle)pointer;
@@ -1776,7 +1777,7 @@ namespace ns
 
 		[DebuggerStepThrough]
 		[SecurityCritical]
-		internal static unsafe void FreeHandle(ig* handle)
+		internal static unsafe void FreeHandle(StringHandle* handle)
 		{
 			IntPtr value = new IntPtr(*(int*)handle);
 			GCHandle gcHandle = (GCHandle)value;
@@ -1786,7 +1787,7 @@ namespace ns
 
 		[SecuritySafeCritical]
 		[DebuggerStepThrough]
-		internal static unsafe ig* AllocHandle(ig* handle)
+		internal static unsafe StringHandle* AllocHandle(StringHandle* handle)
 		{
 			// The new handle has a null target until SetHandleString stores a message.
 			IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
@@ -1813,7 +1814,7 @@ namespace ns
 		internal static unsafe void SetLock(object value)
 		{
 			lockHandle = null;
-			wc(value);
+			AllocLockHandle(value);
 		}
 
 		[DebuggerStepThrough]
@@ -1821,7 +1822,7 @@ namespace ns
 		[return: MarshalAs(UnmanagedType.U1)]
 		internal static bool LockExists()
 		{
-			return wd() != null;
+			return GetLockObject() != null;
 		}
 
 		[SecurityCritical]
@@ -1843,10 +1844,10 @@ namespace ns
 		internal static void RemoveLockRef()
 		{
 			lockRefCount--;
-			// The last release hands over to we.
+			// The last release hands over to FreeLockHandle.
 			if (lockRefCount == 0)
 			{
-				we();
+				FreeLockHandle();
 			}
 		}
 
@@ -1854,14 +1855,14 @@ namespace ns
 		[SecurityCritical]
 		internal static void EnterLock()
 		{
-			Monitor.Enter(wd());
+			Monitor.Enter(GetLockObject());
 		}
 
 		[SecurityCritical]
 		[DebuggerStepThrough]
 		internal static void ExitLock()
 		{
-			Monitor.Exit(wd());
+			Monitor.Exit(GetLockObject());
 		}
 
 		[SecurityCritical]
@@ -1996,9 +1997,9 @@ namespace ns
 				// 128 bytes holds 32 four-byte entries. begin equal to end means the list is
 				// empty.
 				IntPtr block = Marshal.AllocHGlobal(128);
-				nk = (void**)EncodePointer(block.ToPointer());
-				no = nk;
-				nl = 32U;
+				__onexitbegin_m = (void**)EncodePointer(block.ToPointer());
+				__onexitend_m = __onexitbegin_m;
+				__exit_list_size_m = 32U;
 				result = 1;
 			}
 			return result;
@@ -2024,7 +2025,7 @@ namespace ns
 		[DebuggerStepThrough]
 		internal static ModuleHandle GetThisModuleHandle()
 		{
-			return typeof(d.ThisModule).Module.ModuleHandle;
+			return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
 		}
 
 		[DebuggerStepThrough]

@@ -63,7 +63,7 @@ namespace ns
 	[StructLayout(LayoutKind.Sequential, Size = 32)] internal struct EHExceptionRecord { }
 	[StructLayout(LayoutKind.Sequential, Size = 16)] internal struct _GUID { }
 	// A GCHandle kept as a 4-byte int.
-	[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct ig { }
+	[StructLayout(LayoutKind.Sequential, Size = 4)] internal struct StringHandle { }
 
 	internal enum __scrt_native_startup_state
 	{
@@ -79,15 +79,15 @@ namespace ns
 		[StructLayout(LayoutKind.Sequential, Size = 1)] internal struct _Container_base0 { }
 		[StructLayout(LayoutKind.Sequential, Size = 1)] internal struct _Fake_allocator { }
 		[StructLayout(LayoutKind.Sequential, Size = 1)] internal struct _Fake_proxy_ptr_impl { }
-		[StructLayout(LayoutKind.Sequential, Size = 1)] internal struct dy { }
+		[StructLayout(LayoutKind.Sequential, Size = 1)] internal struct allocator { }
 		// A string value: the 16-byte buffer, the size at 16 and the capacity at 20.
 		[StructLayout(LayoutKind.Sequential, Size = 24)]
-		internal struct dv
+		internal struct _String_val
 		{
 			[StructLayout(LayoutKind.Sequential, Size = 16)] internal struct _Bxty { }
 		}
-		[StructLayout(LayoutKind.Sequential, Size = 24)] internal struct dr { }
-		[StructLayout(LayoutKind.Sequential, Size = 24)] internal struct cg { }
+		[StructLayout(LayoutKind.Sequential, Size = 24)] internal struct _Compressed_pair { }
+		[StructLayout(LayoutKind.Sequential, Size = 24)] internal struct basic_string { }
 	}
 
 	internal static class h
@@ -100,7 +100,7 @@ namespace ns
 		[StructLayout(LayoutKind.Sequential, Size = 1)] internal struct __clr_placement_new_t { }
 	}
 
-	internal static class d
+	internal static class CrtImplementationDetails
 	{
 		internal enum Progress
 		{
@@ -111,7 +111,7 @@ namespace ns
 
 		internal struct LanguageSupport
 		{
-			internal ig handle;
+			internal StringHandle handle;
 		}
 
 		internal class ThisModule

@@ -8,7 +8,7 @@ namespace Module1.Tests
 		private static bool Within(pDomain* domain, float x, float y, float z)
 		{
 			float* point = stackalloc float[] { x, y, z };
-			return ns.Module1.uk(domain, (pVector*)point);
+			return ns.Module1.DomainWithin(domain, (pVector*)point);
 		}
 
 		[Fact]
@@ -50,7 +50,7 @@ namespace Module1.Tests
 				for (int i = 0; i < 200; i++)
 				{
 					ns.Module1.DomainGenerate((pDomain*)d, (pVector*)point);
-					Assert.True(ns.Module1.uk((pDomain*)d, (pVector*)point), kind + ": " + point[0] + " " + point[1] + " " + point[2]);
+					Assert.True(ns.Module1.DomainWithin((pDomain*)d, (pVector*)point), kind + ": " + point[0] + " " + point[1] + " " + point[2]);
 				}
 			}
 			// A blob's points gather around its centre, about its spread away.

@@ -23,7 +23,7 @@ namespace Module1.Tests
 			*(int*)gravity = 9;
 			Set(gravity + 4, 0, -2, 0);
 			*(int*)(gravity + 396) = 13;
-			ns.Module1.mf = 0.5f;
+			ns.Module1.timeStep = 0.5f;
 			RunList();
 			Assert.Equal(new[] { 1f, -1f, 0f }, V(group, 0));
 			float* p = P(group, 0);
@@ -151,8 +151,8 @@ namespace Module1.Tests
 			byte* random = OneAction(18);
 			Domain(random + 4, 2, 1, 1, 1, 2, 2, 2);
 			RunList();
-			Assert.True(ns.Module1.uk((pDomain*)(random + 4), (pVector*)(P(group, 0) + 9)));
-			ns.Module1.mf = 0.5f;
+			Assert.True(ns.Module1.DomainWithin((pDomain*)(random + 4), (pVector*)(P(group, 0) + 9)));
+			ns.Module1.timeStep = 0.5f;
 			Domain(random + 4, 0, 0, 4, 0);
 			*(int*)random = 16;
 			Set((byte*)(P(group, 0) + 9), 0, 0, 0);

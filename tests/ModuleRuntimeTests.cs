@@ -49,8 +49,8 @@ namespace Module1.Tests
 
 		private static int AddToProcessList(delegate*<void> func)
 		{
-			fixed (void*** begin = &ns.Module1.nk, end = &ns.Module1.no)
-			fixed (uint* size = &ns.Module1.nl)
+			fixed (void*** begin = &ns.Module1.__onexitbegin_m, end = &ns.Module1.__onexitend_m)
+			fixed (uint* size = &ns.Module1.__exit_list_size_m)
 			{
 				return ns.Module1._atexit_helper(func, size, end, begin);
 			}
@@ -59,32 +59,32 @@ namespace Module1.Tests
 		[Fact]
 		public void TheModuleStartsItself()
 		{
-			Assert.Equal(d.Progress.Finished, ns.Module1.initializedVtables);
-			Assert.Equal(d.Progress.Finished, ns.Module1.initializedNative);
-			Assert.Equal(d.Progress.Finished, ns.Module1.initializedPerProcess);
-			Assert.Equal(d.Progress.Finished, ns.Module1.initializedPerAppDomain);
+			Assert.Equal(CrtImplementationDetails.Progress.Finished, ns.Module1.initializedVtables);
+			Assert.Equal(CrtImplementationDetails.Progress.Finished, ns.Module1.initializedNative);
+			Assert.Equal(CrtImplementationDetails.Progress.Finished, ns.Module1.initializedPerProcess);
+			Assert.Equal(CrtImplementationDetails.Progress.Finished, ns.Module1.initializedPerAppDomain);
 			Assert.Equal(1, ns.Module1.domainInitialized);
 			Assert.True(ns.Module1.defaultDomainEntered);
 			Assert.True(ns.Module1.IsManagedInitialized());
 			Assert.Equal(__scrt_native_startup_state.initialized, ns.Module1.__scrt_current_native_startup_state);
-			Assert.True(ns.Module1.nk != null && ns.Module1.__onexitbegin_app_domain != null);
-			Assert.Equal(16, ns.Module1.lo);
-			Assert.Equal(16, ns.Module1.lz);
+			Assert.True(ns.Module1.__onexitbegin_m != null && ns.Module1.__onexitbegin_app_domain != null);
+			Assert.Equal(16, ns.Module1.groupTableSize);
+			Assert.Equal(16, ns.Module1.actionListTableSize);
 			Assert.True(ns.Module1.NeedsCleanup());
 		}
 
 		private static void FailingStart()
 		{
 			AddToAppList(&First);
-			int count = ns.Module1.mu;
+			int count = ns.Module1.domainCount;
 			ns.Module1.__scrt_current_native_startup_state = __scrt_native_startup_state.initializing;
 			try
 			{
 				ns.Module1.ModuleStart();
 			}
-			catch (d.ModuleLoadException ex)
+			catch (CrtImplementationDetails.ModuleLoadException ex)
 			{
-				AppDomain.CurrentDomain.SetData("result", new[] { ex.Message, ex.InnerException.GetType().Name, string.Join(" ", calls), (ns.Module1.mu - count).ToString() });
+				AppDomain.CurrentDomain.SetData("result", new[] { ex.Message, ex.InnerException.GetType().Name, string.Join(" ", calls), (ns.Module1.domainCount - count).ToString() });
 			}
 		}
 
@@ -130,9 +130,9 @@ namespace Module1.Tests
 			ns.Module1.DomainUnload(null, EventArgs.Empty);
 			AppDomain.CurrentDomain.SetData("result", new[]
 			{
-				string.Join(" ", calls), ns.Module1.mu.ToString(), ns.Module1.domainInitialized.ToString(), ns.Module1.initializedNative.ToString(),
+				string.Join(" ", calls), ns.Module1.domainCount.ToString(), ns.Module1.domainInitialized.ToString(), ns.Module1.initializedNative.ToString(),
 				ns.Module1.initializedPerAppDomain.ToString(), ns.Module1.IsManagedInitialized().ToString(), ns.Module1.__scrt_current_native_startup_state.ToString(),
-				(ns.Module1.nk == null).ToString(), ns.Module1.LockExists().ToString()
+				(ns.Module1.__onexitbegin_m == null).ToString(), ns.Module1.LockExists().ToString()
 			});
 		}
 
@@ -176,7 +176,7 @@ namespace Module1.Tests
 		[Fact]
 		public void HandleStringsRoundTrip()
 		{
-			ig handle;
+			StringHandle handle;
 			ns.Module1.AllocHandle(&handle);
 			Assert.Null(ns.Module1.GetHandleString(&handle));
 			ns.Module1.SetHandleString(&handle, "stage failed");

@@ -29,7 +29,7 @@ namespace Module1.Tests
 			int* group = (int*)ns.Module1.newArray((uint)(12 + 80 * capacity));
 			group[0] = 0;
 			group[1] = capacity;
-			ns.Module1.ky[number] = (ParticleGroup*)group;
+			ns.Module1.groupTable[number] = (ParticleGroup*)group;
 			return (ParticleGroup*)group;
 		}
 
@@ -44,7 +44,7 @@ namespace Module1.Tests
 				list[i] = 0;
 			}
 			*(int*)(list + 4) = count;
-			ns.Module1.la[number] = (PAHeader*)list;
+			ns.Module1.actionListTable[number] = (PAHeader*)list;
 			return list + 396;
 		}
 
@@ -104,10 +104,10 @@ namespace Module1.Tests
 			ns.Module1.pDeleteParticleGroups(0, 16);
 			for (int i = 0; i < 16; i++)
 			{
-				ns.Module1.deleteArray(ns.Module1.la[i]);
-				ns.Module1.la[i] = null;
+				ns.Module1.deleteArray(ns.Module1.actionListTable[i]);
+				ns.Module1.actionListTable[i] = null;
 			}
-			ns.Module1.mf = 1f;
+			ns.Module1.timeStep = 1f;
 		}
 	}
 }

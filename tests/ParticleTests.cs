@@ -40,14 +40,14 @@ namespace Module1.Tests
 			MakeGroup(0, 1);
 			MakeGroup(2, 1);
 			ns.Module1.pDeleteParticleGroups(0, 3);
-			Assert.True(ns.Module1.ky[0] == null);
-			Assert.True(ns.Module1.ky[2] != null);
+			Assert.True(ns.Module1.groupTable[0] == null);
+			Assert.True(ns.Module1.groupTable[2] != null);
 			MakeGroup(15, 1);
 			ns.Module1.pDeleteParticleGroups(15, 2);
-			Assert.True(ns.Module1.ky[15] != null);
+			Assert.True(ns.Module1.groupTable[15] != null);
 			ns.Module1.pDeleteParticleGroups(15, 1);
 			ns.Module1.pDeleteParticleGroups(2, 1);
-			Assert.True(ns.Module1.ky[15] == null && ns.Module1.ky[2] == null);
+			Assert.True(ns.Module1.groupTable[15] == null && ns.Module1.groupTable[2] == null);
 		}
 
 		[Fact]
@@ -120,7 +120,7 @@ namespace Module1.Tests
 			Set((byte*)(p + 3), 4, 0, 0);
 			byte* action = OneAction(19);
 			*(float*)(action + 4) = 2;
-			ns.Module1.mf = 0.5f;
+			ns.Module1.timeStep = 0.5f;
 			RunList();
 			// scaleA = 2·0.5/4 = 0.25 with target 4 and start 0 gives a velocity of 3 toward it;
 			// scaleB = 3·0.25/8 adds −8·0.09375.
@@ -151,7 +151,7 @@ namespace Module1.Tests
 		[Fact]
 		public void TheTimeStepIsOneUntilSet()
 		{
-			Assert.Equal(1f, ns.Module1.mf);
+			Assert.Equal(1f, ns.Module1.timeStep);
 		}
 	}
 }

@@ -18,15 +18,15 @@ namespace Module1.Tests
 			*(float*)(source + 344) = 10;
 			*(float*)(source + 348) = 0.7f;
 			*(float*)(source + 352) = 3;
-			ns.Module1.mf = 0.5f;
+			ns.Module1.timeStep = 0.5f;
 			RunList();
 			Assert.Equal(5, *(int*)group);
 			for (int i = 0; i < 5; i++)
 			{
 				float* p = P(group, i);
-				Assert.True(ns.Module1.uk((pDomain*)(source + 4), (pVector*)p));
+				Assert.True(ns.Module1.DomainWithin((pDomain*)(source + 4), (pVector*)p));
 				Assert.Equal(new[] { 5f, 5f, 5f, 2f, 2f, 2f }, new[] { p[3], p[4], p[5], p[6], p[7], p[8] });
-				Assert.True(ns.Module1.uk((pDomain*)(source + 208), (pVector*)(p + 9)));
+				Assert.True(ns.Module1.DomainWithin((pDomain*)(source + 208), (pVector*)(p + 9)));
 				Assert.Equal(new[] { 0.25f, 0.5f, 0.75f, 0.7f, 3f }, new[] { p[15], p[16], p[17], p[18], p[19] });
 			}
 			RunList();
