@@ -386,7 +386,7 @@ namespace ns
 			int remaining;
 			if (pg != null)
 			{
-				action = (PAHeader*)(void*)apa;
+				action = (PAHeader*)apa;
 				if (0 < num_actions)
 				{
 					remaining = num_actions;
@@ -395,148 +395,148 @@ namespace ns
 						// The int at offset 0 of each record is a 1-based type tag, so tag 1 maps
 						// to case 0. Unknown tags fall through without running anything but are
 						// still stepped over.
-						switch (*((int*)((void*)action)) - 1)
+						switch (*(int*)action - 1)
 						{
 						case 0:
 						{
-							ExecuteAvoid((PAAvoid*)(void*)action, pg);
+							ExecuteAvoid((PAAvoid*)action, pg);
 							break;
 						}
 						case 1:
 						{
-							ExecuteBounce((PABounce*)(void*)action, pg);
+							ExecuteBounce((PABounce*)action, pg);
 							break;
 						}
 						case 2:
 						{
-							ExecuteCallActionList((PACallActionList*)(void*)action, pg);
+							ExecuteCallActionList((PACallActionList*)action, pg);
 							break;
 						}
 						case 3:
 						{
-							ExecuteCopyVertexB((PACopyVertexB*)(void*)action, pg);
+							ExecuteCopyVertexB((PACopyVertexB*)action, pg);
 							break;
 						}
 						case 4:
 						{
-							ExecuteDamping((PADamping*)(void*)action, pg);
+							ExecuteDamping((PADamping*)action, pg);
 							break;
 						}
 						case 5:
 						{
-							ExecuteExplosion((PAExplosion*)(void*)action, pg);
+							ExecuteExplosion((PAExplosion*)action, pg);
 							break;
 						}
 						case 6:
 						{
-							ExecuteFollow((PAFollow*)(void*)action, pg);
+							ExecuteFollow((PAFollow*)action, pg);
 							break;
 						}
 						case 7:
 						{
-							ExecuteGravitate((PAGravitate*)(void*)action, pg);
+							ExecuteGravitate((PAGravitate*)action, pg);
 							break;
 						}
 						case 8:
 						{
-							ExecuteGravity((PAGravity*)(void*)action, pg);
+							ExecuteGravity((PAGravity*)action, pg);
 							break;
 						}
 						case 9:
 						{
-							ExecuteJet((PAJet*)(void*)action, pg);
+							ExecuteJet((PAJet*)action, pg);
 							break;
 						}
 						case 10:
 						{
-							ExecuteKillOld((PAKillOld*)(void*)action, pg);
+							ExecuteKillOld((PAKillOld*)action, pg);
 							break;
 						}
 						case 11:
 						{
-							ExecuteMatchVelocity((PAMatchVelocity*)(void*)action, pg);
+							ExecuteMatchVelocity((PAMatchVelocity*)action, pg);
 							break;
 						}
 						case 12:
 						{
-							ExecuteMove((PAMove*)(void*)action, pg);
+							ExecuteMove((PAMove*)action, pg);
 							break;
 						}
 						case 13:
 						{
-							ExecuteOrbitLine((PAOrbitLine*)(void*)action, pg);
+							ExecuteOrbitLine((PAOrbitLine*)action, pg);
 							break;
 						}
 						case 14:
 						{
-							ExecuteOrbitPoint((PAOrbitPoint*)(void*)action, pg);
+							ExecuteOrbitPoint((PAOrbitPoint*)action, pg);
 							break;
 						}
 						case 15:
 						{
-							ExecuteRandomAccel((PARandomAccel*)(void*)action, pg);
+							ExecuteRandomAccel((PARandomAccel*)action, pg);
 							break;
 						}
 						case 16:
 						{
-							ExecuteRandomDisplace((PARandomDisplace*)(void*)action, pg);
+							ExecuteRandomDisplace((PARandomDisplace*)action, pg);
 							break;
 						}
 						case 17:
 						{
-							ExecuteRandomVelocity((PARandomVelocity*)(void*)action, pg);
+							ExecuteRandomVelocity((PARandomVelocity*)action, pg);
 							break;
 						}
 						case 18:
 						{
-							ExecuteRestore((PARestore*)(void*)action, pg);
+							ExecuteRestore((PARestore*)action, pg);
 							break;
 						}
 						case 19:
 						{
-							ExecuteSink((PASink*)(void*)action, pg);
+							ExecuteSink((PASink*)action, pg);
 							break;
 						}
 						case 20:
 						{
-							ExecuteSinkVelocity((PASinkVelocity*)(void*)action, pg);
+							ExecuteSinkVelocity((PASinkVelocity*)action, pg);
 							break;
 						}
 						case 21:
 						{
-							ExecuteSource((PASource*)(void*)action, pg);
+							ExecuteSource((PASource*)action, pg);
 							break;
 						}
 						case 22:
 						{
-							ExecuteSpeedLimit((PASpeedLimit*)(void*)action, pg);
+							ExecuteSpeedLimit((PASpeedLimit*)action, pg);
 							break;
 						}
 						case 23:
 						{
-							ExecuteTargetColor((PATargetColor*)(void*)action, pg);
+							ExecuteTargetColor((PATargetColor*)action, pg);
 							break;
 						}
 						case 24:
 						{
-							ExecuteTargetSize((PATargetSize*)(void*)action, pg);
+							ExecuteTargetSize((PATargetSize*)action, pg);
 							break;
 						}
 						case 25:
 						{
-							ExecuteTargetVelocity((PATargetVelocity*)(void*)action, pg);
+							ExecuteTargetVelocity((PATargetVelocity*)action, pg);
 							break;
 						}
 						case 26:
 						{
-							ExecuteVortex((PAVortex*)(void*)action, pg);
+							ExecuteVortex((PAVortex*)action, pg);
 							break;
 						}
 						}
 						// Every action record occupies 396 bytes regardless of its type. A type
 						// with a larger record would misalign every later record in the list.
 						action = (PAHeader*)((byte*)action + 396);
-						remaining += -1;
+						remaining--;
 					}
 					while (remaining != 0);
 				}
@@ -690,7 +690,7 @@ namespace ns
 
 		internal static unsafe uint StringMaxSize(std.basic_string* str)
 		{
-			return 2147483647u;
+			return int.MaxValue;
 		}
 
 		internal static unsafe uint AllocatorMaxSize(std.allocator* allocator)
@@ -724,7 +724,7 @@ namespace ns
 			{
 				result = null;
 			}
-			*(int*)_Capacity = *(int*)_Capacity + -1;
+			*(int*)_Capacity = *(int*)_Capacity - 1;
 			return (sbyte*)result;
 		}
 
@@ -1194,7 +1194,7 @@ namespace ns
 		/// </summary>
 		internal static unsafe void RemoveParticle(ParticleGroup* group, int i)
 		{
-			*(int*)group = *(int*)group + -1;
+			*(int*)group = *(int*)group - 1;
 			int last = *(int*)group;
 			ParticleCopy((Particle*)((byte*)group + i * 80 + 12), (Particle*)((byte*)group + last * 80 + 12));
 		}
@@ -1320,7 +1320,7 @@ namespace ns
 					// with 0, ages at or above it are. Any other byte value removes nothing.
 					if ((*killLessThan ^ younger) == 0)
 					{
-						*(int*)pg = *(int*)pg + -1;
+						*(int*)pg = *(int*)pg - 1;
 						int last = *(int*)pg;
 						ParticleCopy((Particle*)((byte*)pg + offset + 12), (Particle*)((byte*)pg + last * 80 + 12));
 					}
@@ -1417,7 +1417,7 @@ namespace ns
 					// result for its position. The domain record starts at offset 8 of the action.
 					if ((byte)(*killInside ^ inside) == 0)
 					{
-						*(int*)pg = *(int*)pg + -1;
+						*(int*)pg = *(int*)pg - 1;
 						int last = *(int*)pg;
 						ParticleCopy(particle, (Particle*)((byte*)pg + last * 80 + 12));
 					}
@@ -1442,7 +1442,7 @@ namespace ns
 					uint inside = (uint)(DomainWithin(domain, (pVector*)(slot + 48)) ? 1 : 0);
 					if ((byte)(*killInside ^ inside) == 0)
 					{
-						*(int*)pg = *(int*)pg + -1;
+						*(int*)pg = *(int*)pg - 1;
 						int last = *(int*)pg;
 						ParticleCopy((Particle*)(slot + 12), (Particle*)((byte*)pg + last * 80 + 12));
 					}
@@ -1919,13 +1919,12 @@ namespace ns
 		[SecurityCritical]
 		internal static unsafe int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, void*** __ponexitend_e, void*** __ponexitbegin_e)
 		{
-			bool expected = true;
 			delegate*<void> registered = null;
 			if (func == null)
 			{
 				return -1;
 			}
-			if (TryEnterLock() == expected)
+			if (TryEnterLock())
 			{
 				try
 				{
@@ -1990,9 +1989,8 @@ namespace ns
 		[DebuggerStepThrough]
 		internal static unsafe int _initatexit_m()
 		{
-			bool expected = true;
 			int result = 0;
-			if (EnsureLock() == expected)
+			if (EnsureLock())
 			{
 				// 128 bytes holds 32 four-byte entries. begin equal to end means the list is
 				// empty.
@@ -2009,10 +2007,9 @@ namespace ns
 		[DebuggerStepThrough]
 		internal static unsafe int _initatexit_app_domain()
 		{
-			bool expected = true;
 			// Returns 1 even when the lock could not be ensured, in which case the list is left
 			// unset.
-			if (EnsureLock() == expected)
+			if (EnsureLock())
 			{
 				IntPtr source = Marshal.AllocHGlobal(128);
 				__onexitbegin_app_domain = (void**)EncodePointer(source.ToPointer());
